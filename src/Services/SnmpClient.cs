@@ -75,7 +75,7 @@ public class SnmpClient(string host, int port, string community, int version, in
                 pdu = message.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 2, true));
             }
             while (pdu.ReadInteger() != id);
-            var status = (int)pdu.ReadInteger();
+            var status = pdu.ReadInteger();
             pdu.ReadInteger();
             var bindings = pdu.ReadSequence();
             var rows = new List<Row>();
